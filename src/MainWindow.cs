@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     /// May be called off the UI thread. It shows a splash text chosen by mode, with any unlisted
     /// mode shown as the secure route, and rebuilds the browser with the new proxy.
     /// </summary>
-    private void OnModeChanged(ConnMode mode, string proxyUrl)
+    private void OnModeChanged(ConnMode mode, string? proxyUrl)
     {
         Dispatcher.Invoke(async () =>
         {
