@@ -67,14 +67,16 @@ public sealed class UpdateService
         await using (var target = File.Create(file))
         {
             var  buffer = new byte[81920];
-            long done   = 0;
+            long done   = 0, shown = -1;
             int  read;
             while ((read = await source.ReadAsync(buffer)) > 0)
             {
                 await target.WriteAsync(buffer.AsMemory(0, read));
                 done += read;
-                if (total > 0)
-                    progress($"Downloading update… {done * 100 / total}%");
+                // Each report reaches the UI thread, so only a new percentage is reported.
+                if (total is not > 0 || done * 100 / total == shown) continue;
+                shown = done * 100 / total.Value;
+                progress($"Downloading update… {shown}%");
             }
         }
 
