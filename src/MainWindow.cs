@@ -61,13 +61,13 @@ public partial class MainWindow : Window
         var (_, proxyUrl) = await _snc.DetermineAsync(
             msg => Dispatcher.Invoke(() => SplashText.Text = msg));
 
-        // Subscribed after the first determination, so only later route changes rebuild the
-        // browser.
-        _snc.ModeChanged += OnModeChanged;
-        _snc.StartMonitor();
-
         SplashText.Text = "Loading…";
         await InitWebViewAsync(proxyUrl);
+
+        // Subscribed after the first browser setup, so only later route changes rebuild the
+        // browser and no rebuild disposes the control while it is still initialising.
+        _snc.ModeChanged += OnModeChanged;
+        _snc.StartMonitor();
 
         // Check for updates in background after WebView is up
         _ = CheckForUpdateAsync();
@@ -79,12 +79,19 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task InitWebViewAsync(string? proxyUrl)
     {
-        // Dispose old WebView if switching routes
+        // Dispose old WebView if switching routes. Its browser process holds the data folder until
+        // it exits, and an environment with another proxy argument can't be created on that folder
+        // while it is in use, so wait for the exit.
         if (_webView is not null)
         {
+            var oldEnv = _webView.CoreWebView2?.Environment;
+            var exited = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (oldEnv is null) exited.SetResult();
+            else oldEnv.BrowserProcessExited += (_, _) => exited.TrySetResult();
             WebViewHost.Children.Remove(_webView);
             _webView.Dispose();
             _webView = null;
+            await exited.Task;
         }
 
         var wv = new Microsoft.Web.WebView2.Wpf.WebView2();
