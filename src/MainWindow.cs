@@ -206,15 +206,15 @@ public partial class MainWindow : Window
             {
                 // All three fields are required here through GetProperty; a JSON null in one of
                 // them becomes the fallback shown.
-                var chatName = root.GetProperty("chatName").GetString() ?? "Ratatosk";
-                var sender2  = root.GetProperty("sender").GetString()   ?? "";
-                var body     = root.GetProperty("body").GetString()     ?? "";
+                var chatName   = root.GetProperty("chatName").GetString() ?? "Ratatosk";
+                var senderName = root.GetProperty("sender").GetString()   ?? "";
+                var body       = root.GetProperty("body").GetString()     ?? "";
 
                 Dispatcher.Invoke(() =>
                 {
                     _tray.BalloonTipTitle = chatName;
                     // Sender x with body hi shows x: hi, and an empty sender shows the body alone.
-                    _tray.BalloonTipText  = sender2.Length > 0 ? $"{sender2}: {body}" : body;
+                    _tray.BalloonTipText  = senderName.Length > 0 ? $"{senderName}: {body}" : body;
                     _tray.BalloonTipIcon  = WinFormsIcon.None;
                     _tray.ShowBalloonTip(5000);
                 });
