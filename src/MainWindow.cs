@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using WpfApp = System.Windows.Application;     // disambiguate from System.Windows.Forms.Application
-using WinFormsIcon = System.Windows.Forms.ToolTipIcon;
 
 namespace Ratatosk;
 
@@ -215,7 +214,7 @@ public partial class MainWindow : Window
                     _tray.BalloonTipTitle = chatName;
                     // Sender x with body hi shows x: hi, and an empty sender shows the body alone.
                     _tray.BalloonTipText  = senderName.Length > 0 ? $"{senderName}: {body}" : body;
-                    _tray.BalloonTipIcon  = WinFormsIcon.None;
+                    _tray.BalloonTipIcon  = ToolTipIcon.None;
                     _tray.ShowBalloonTip(5000);
                 });
             }
@@ -238,7 +237,7 @@ public partial class MainWindow : Window
                     SystemSounds.Asterisk.Play();
                     _tray.BalloonTipTitle = chatName;
                     _tray.BalloonTipText  = body;
-                    _tray.BalloonTipIcon  = WinFormsIcon.None;
+                    _tray.BalloonTipIcon  = ToolTipIcon.None;
                     _tray.ShowBalloonTip(20000);
                     ShowAndActivate();
                 });
@@ -262,7 +261,7 @@ public partial class MainWindow : Window
         {
             _tray.BalloonTipTitle = "Ratatosk Update Available";
             _tray.BalloonTipText  = "A new version is available. Click to download and restart.";
-            _tray.BalloonTipIcon  = WinFormsIcon.Info;
+            _tray.BalloonTipIcon  = ToolTipIcon.Info;
             _tray.ShowBalloonTip(15000);
         });
     }
