@@ -156,9 +156,9 @@ public partial class MainWindow : Window
 
             wv.Source = new Uri(ChatUrl);
         }
-        catch (Exception ex) when (ex.GetType().Name.Contains("WebView2RuntimeNot"))
+        catch (WebView2RuntimeNotFoundException)
         {
-            // Matched by exception type name so a missing runtime gets its own install hint; every
+            // A missing runtime gets its own install hint; every
             // other failure shows the raw message.
             ShowSplashError("Microsoft Edge WebView2 Runtime is not installed.\n" +
                             "Download it from: aka.ms/webview2");
